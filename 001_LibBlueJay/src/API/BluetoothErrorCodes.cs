@@ -1,0 +1,16 @@
+namespace LibBlueJay.API
+{
+    public enum BluetoothErrorCodes
+    {
+        /// <summary>
+        /// Success comes first, so it is the default value of this enum.
+        /// </summary>
+        Success,
+        UnknownError,
+        NotAuthenticated,
+        FailedToStartScan,
+        FailedToConnect,
+        FailedToRead,
+        FailedToWrite
+    }
+}
