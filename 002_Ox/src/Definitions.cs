@@ -18,6 +18,21 @@ namespace Ox
         public const int PacketFooterSize = 2;
         public const int PacketOverhead = PacketHeaderSize + PacketFooterSize;
         /// <summary>
+        /// Offset of the first data byte in a packet buffer.
+        /// </summary>
+        public const int HeaderSize = PacketHeaderSize;
+
+        /// <summary>
+        /// Byte widths of the primitive types, as BitConverter writes them.
+        /// </summary>
+        public const int BooleanTypeSize = 1;
+        public const int ByteTypeSize = 1;
+        public const int ShortTypeSize = 2;
+        public const int IntTypeSize = 4;
+        public const int LongTypeSize = 8;
+        public const int FloatTypeSize = 4;
+        public const int DoubleTypeSize = 8;
+        /// <summary>
         /// The deserializer drops bytes until it finds this value at the front of the queue.
         /// </summary>
         public const byte PacketStartByte = 0xFE;

@@ -11,6 +11,10 @@ namespace LibBlueJay.API
         FailedToStartScan,
         FailedToConnect,
         FailedToRead,
-        FailedToWrite
+        FailedToWrite,
+        /// <summary>
+        /// The scan ended because the Bluetooth device went to its Error state.
+        /// </summary>
+        BluetoothDevice
     }
 }

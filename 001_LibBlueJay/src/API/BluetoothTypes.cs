@@ -10,6 +10,7 @@ namespace LibBlueJay.API
         /// </summary>
         BLE40,
         Classic,
-        BLE50
+        BLE50,
+        Unknown
     }
 }

@@ -289,7 +289,7 @@ namespace LibBlueJay.BLE
           // We are no longer scanning, so no need for this event anymore
           BLEDevice.EquipmentDiscovered -= BLEDevice_EquipmentDiscovered;
           // We are no longer scanning, tell the connector to throw it's own event
-          RaiseScanningCompleted(currentState == BLEStates.Error ? BluetoothErrorCodes.BluetoothDevice : BluetoothErrorCodes.OK);
+          RaiseScanningCompleted(currentState == BLEStates.Error ? BluetoothErrorCodes.BluetoothDevice : BluetoothErrorCodes.Success);
         }
       }
 

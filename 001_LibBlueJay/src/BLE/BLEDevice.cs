@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using LibBlueJay.API;
+using LibStateless;
 
 namespace LibBlueJay.BLE
 {
