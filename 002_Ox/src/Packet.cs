@@ -92,13 +92,16 @@ namespace Ox
                 if (!BitConverter.IsLittleEndian)
                     Array.Reverse(bin);
 
-                // The CRC already appended is not dropped here, so a serialized packet keeps its
-                // old CRC bytes in place until Serialize appends a new pair.
                 m_buffer[2] = bin[0];
                 m_buffer[3] = bin[1];
 
-                // Invalidate serialization
-                m_isSerialized = false;
+                // Invalidate serialization, dropping the CRC so the next Serialize does not count
+                // it as data.
+                if (m_isSerialized)
+                {
+                    m_buffer.RemoveRange(m_buffer.Count - 2, 2);
+                    m_isSerialized = false;
+                }
             }
         }
 
