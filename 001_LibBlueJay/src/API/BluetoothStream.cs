@@ -21,11 +21,12 @@ namespace LibBlueJay.API
         private ConcurrentQueue<byte> _readQueue = null;
 
         /// <summary>
-        /// These events start unsignalled. VerifiedWriteAsync resets both before each send, so a
+        /// These events start unsignalled. VerifiedWriteAsync resets them before each send, so a
         /// signal left over from an earlier write cannot end the wait early.
         /// </summary>
         private ManualResetEvent _writeFinishedEvent = new ManualResetEvent(false);
         private ManualResetEvent _disconnectedEvent = new ManualResetEvent(false);
+        private ManualResetEvent _writeFailedEvent = new ManualResetEvent(false);
 
         public EventHandler<long> WriteFinished;
         public event BytesReadHandler BytesRead;
@@ -36,7 +37,10 @@ namespace LibBlueJay.API
         public ReadWriteQualityTypes QualityType { get; }
         public bool CanWrite { get; }
         public bool CanRead { get; }
-        public bool IsDataAvailable { get; }
+        public bool IsDataAvailable
+        {
+            get { return _readQueue != null && !_readQueue.IsEmpty; }
+        }
 
         /// <summary>
         /// Setter only. Changing the value subscribes to or unsubscribes from the matching read
@@ -129,8 +133,8 @@ namespace LibBlueJay.API
                         _internalEndpoint.WriteFinished -= _internalEndpoint_WriteFinished;
                     }
 
-                    // DeviceDisconnected is subscribed in InitStream but is not removed here.
                     _internalEndpoint.ErrorOccured -= _internalEndpoint_ErrorOccured;
+                    _internalEndpoint.DeviceDisconnected -= _internalEndpoint_DeviceDisconnected;
                 }
 
                 disposedValue = true;
@@ -179,10 +183,9 @@ namespace LibBlueJay.API
         }
 
         /// <summary>
-        /// Returns true only if the endpoint reports WriteFinished or FailedToWrite before the
-        /// device disconnects. A failed write also sets the finished event, so it still returns
-        /// true. WaitAny has no timeout and ignores the token, so the thread blocks until one of
-        /// the two events fires.
+        /// Returns true only if the endpoint reports WriteFinished before the device disconnects,
+        /// the endpoint reports FailedToWrite or the token is cancelled; any of those ends the
+        /// wait, and only the first gives true.
         /// </summary>
         public async Task<bool> VerifiedWriteAsync(byte[] buffer, int bufferOffset, int size, CancellationToken token)
         {
@@ -195,13 +198,14 @@ namespace LibBlueJay.API
 
             _disconnectedEvent.Reset();
             _writeFinishedEvent.Reset();
+            _writeFailedEvent.Reset();
 
             // The events are reset before sending so a completion that arrives during the send is
             // not lost.
             await SendQueueToDevice();
 
             Trace.WriteLine("BluetoothStream::VerifiedWriteAysnc Post sent");
-            WaitHandle[] handles = new ManualResetEvent[] { _writeFinishedEvent, _disconnectedEvent };
+            WaitHandle[] handles = new WaitHandle[] { _writeFinishedEvent, _disconnectedEvent, _writeFailedEvent, token.WaitHandle };
             return WaitHandle.WaitAny(handles) == 0;
         }
 
@@ -251,10 +255,10 @@ namespace LibBlueJay.API
         private void _internalEndpoint_ErrorOccured(object sender, BluetoothErrorCodes e)
         {
             Trace.WriteLine($"BluetoothStream::Internal Error {e}");
-            // A failed write counts as finished so that a waiting VerifiedWriteAsync is released.
+            // A failed write releases a waiting VerifiedWriteAsync with false.
             if (e == BluetoothErrorCodes.FailedToWrite)
             {
-                _writeFinishedEvent.Set();
+                _writeFailedEvent.Set();
             }
             ErrorOccured?.Invoke(this, e);
         }
@@ -332,24 +336,23 @@ namespace LibBlueJay.API
         private async Task SendQueueToDevice()
         {
             // Takes a snapshot of the count so bytes queued concurrently wait for the next send.
-            // If a dequeue fails, that slot stays 0 while the full-length array is still sent.
-            // Exceptions are logged and rethrown.
+            // A concurrent send may dequeue some of them first, so only the bytes dequeued here
+            // are sent. Exceptions are logged and rethrown.
             int queueCount = _writeQueue.Count;
-            if (queueCount > 0)
+            byte[] bytes = new byte[queueCount];
+            int dequeued = 0;
+            byte val;
+            while (dequeued < queueCount && _writeQueue.TryDequeue(out val))
             {
-                byte[] bytes = new byte[queueCount];
-                byte val;
-                for (int count = 0; count < queueCount; count++)
-                {
-                    if (_writeQueue.TryDequeue(out val))
-                    {
-                        bytes[count] = val;
-                    }
-                }
+                bytes[dequeued++] = val;
+            }
 
+            if (dequeued > 0)
+            {
+                Array.Resize(ref bytes, dequeued);
                 try
                 {
-                    Trace.WriteLine($"BluetoothStream::SendQueueToDevice icount {queueCount}");
+                    Trace.WriteLine($"BluetoothStream::SendQueueToDevice icount {dequeued}");
                     await _internalEndpoint.WriteToStreamAsync(bytes, QualityType);
                 }
                 catch (Exception ex)

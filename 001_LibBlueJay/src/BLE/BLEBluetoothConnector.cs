@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
@@ -82,7 +83,11 @@ namespace LibBlueJay.BLE
           Trace.TraceInformation($"LibBlueJay:ConnectAsync:LoadPrimaryEndpoint returned {loadPrimary}");
           // Without the primary service the connection is dropped, so a true result always means
           // the endpoint is usable.
-          if (loadPrimary) peripheral.PrimaryEndpoint = new BLEBluetoothEndpoint(Implementation);
+          if (loadPrimary)
+          {
+            peripheral.PrimaryEndpoint = new BLEBluetoothEndpoint(Implementation);
+            peripheral.ExtendedEndpoints = new Dictionary<Guid, IBluetoothEndpoint<BluetoothTypes>>();
+          }
           else if (BLEDevice != null)
           {
             Trace.TraceInformation("LibBlueJay:ConnectAsync:Attempting to disconnect BLEDevice.");

@@ -164,22 +164,34 @@ namespace LibBlueJay.BLE
     #endregion
 
     /// <summary>
-    /// Waits only for CharacteristicsDiscovered; no error, disconnect or cancel path ends this
-    /// task, and it never completes false.
+    /// Completes true on CharacteristicsDiscovered and false when the device reports an error,
+    /// such as a service it does not offer; whichever comes first unhooks both handlers.
     /// </summary>
     private Task<bool> LoadDeviceInfoEndpoint(string serviceGuid)
     {
       TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>();
 
       BLEDevice.CharacteristicsDiscovered += onCharacteristicsDiscovered;
+      BLEDevice.ErrorOccurred += onError;
 
       BLEDevice.LoadEndpoint(serviceGuid);
       return tcs.Task;
 
       void onCharacteristicsDiscovered(object sender, EventArgs e)
       {
+        tearDown(true);
+      }
+
+      void onError(object sender, BluetoothErrorCodes args)
+      {
+        tearDown(false);
+      }
+
+      void tearDown(bool isSuccess)
+      {
         BLEDevice.CharacteristicsDiscovered -= onCharacteristicsDiscovered;
-        tcs.SetResult(true);
+        BLEDevice.ErrorOccurred -= onError;
+        tcs.TrySetResult(isSuccess);
       }
     }
 

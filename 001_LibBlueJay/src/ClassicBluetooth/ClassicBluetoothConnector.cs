@@ -54,7 +54,7 @@ namespace LibBlueJay.ClassicBluetooth
 
     public override Task<bool> AuthenticateAsync(string authKey)
     {
-      throw new NotImplementedException();
+      return ClassicBluetooth.AuthenticateAsync(authKey);
     }
 
     private void ClassicBluetooth_EquipmentDiscovered(object sender, DeviceFoundEventArgs args)
@@ -68,6 +68,7 @@ namespace LibBlueJay.ClassicBluetooth
       // removing a handler twice is harmless.
       ClassicBluetooth.EquipmentDiscovered -= ClassicBluetooth_EquipmentDiscovered;
       ClassicBluetooth.ScanningCompleted -= ClassicBluetooth_ScanningCompleted;
+      RaiseScanningCompleted(BluetoothErrorCodes.Success);
     }
 
     /// <summary>
