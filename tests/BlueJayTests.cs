@@ -173,9 +173,13 @@ namespace Tests
         [Fact]
         public async Task DeviceInfoIsTheDeviceInformationServiceAsJson()
         {
-            var (_, peripheral) = await Connected(new BLEClient(_cone));
+            var (connector, peripheral) = await Connected(new BLEClient(_cone));
 
             Assert.Equal("{\"Model\":\"Cone\",\"Serial\":\"00:01\"}", await Within(peripheral.PrimaryEndpoint.GetDeviceInfoAsync()));
+
+            // A disconnect while the service loads ends the call with no information.
+            ((IBLEDevice)connector.Implementation).ServiceDiscovered += (sender, id) => peripheral.PrimaryEndpoint.DisconnectAsync();
+            Assert.Equal("", await Within(peripheral.PrimaryEndpoint.GetDeviceInfoAsync()));
         }
 
         [Theory]
@@ -207,13 +211,13 @@ namespace Tests
             await Until(() => { echoed.AddRange(read.Take(stream.Read(read))); return echoed.Count >= 20; });
             await Task.Delay(100);
             echoed.AddRange(read.Take(stream.Read(read)));
-            Assert.Equal(data.Take(20), echoed.OrderBy(b => b));
+            Assert.Equal(data.Take(20), echoed);
         }
 
         [Fact]
         public async Task StreamRefusedWriteAndReadArguments()
         {
-            var (_, peripheral) = await Connected(new BLEClient(_cone));
+            var (connector, peripheral) = await Connected(new BLEClient(_cone));
             var stream = peripheral.PrimaryEndpoint.ReliableStream;
             var read = new byte[10];
 
@@ -221,10 +225,22 @@ namespace Tests
             Assert.Throws<ArgumentException>(() => stream.Read(read, -1));
             Assert.Throws<ArgumentOutOfRangeException>(() => stream.Read(read, 0, 0));
             Assert.Throws<ArgumentOutOfRangeException>(() => stream.Read(read, 1, 10));
+            Assert.Throws<ArgumentOutOfRangeException>(() => stream.Read(read, 10));
             Assert.Equal(0, stream.Read(read));
 
             _cone.RefusesWrites = true;
             Assert.False(await Within(stream.VerifiedWriteAsync(read, 0, 1, CancellationToken.None)));
+
+            // Connected again after the error, each echoed byte arrives once; the default size
+            // reads the rest of the buffer from the offset.
+            _cone.RefusesWrites = false;
+            peripheral.Reset();
+            Assert.True(await Within(connector.ConnectAsync(peripheral, CancellationToken.None)));
+            stream = peripheral.PrimaryEndpoint.ReliableStream;
+            stream.EnableReading = true;
+            Assert.True(await Within(stream.VerifiedWriteAsync(new byte[] { 1, 2, 3 }, 0, 3, CancellationToken.None)));
+            Assert.Equal(3, stream.Read(read, 4));
+            Assert.Equal(new byte[] { 1, 2, 3 }, read.Skip(4).Take(3));
         }
 
         [Fact]

@@ -28,6 +28,12 @@ namespace LibBlueJay.API
         private ManualResetEvent _disconnectedEvent = new ManualResetEvent(false);
         private ManualResetEvent _writeFailedEvent = new ManualResetEvent(false);
 
+        /// <summary>
+        /// Lets one send at a time take bytes from the write queue and write them, so the bytes
+        /// reach the endpoint whole and in the order they were queued.
+        /// </summary>
+        private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
+
         public EventHandler<long> WriteFinished;
         public event BytesReadHandler BytesRead;
         public event ErrorOccurredHandler ErrorOccured;
@@ -191,17 +197,17 @@ namespace LibBlueJay.API
         {
             size = ValidateBufferParameters(buffer, bufferOffset, size);
             Trace.WriteLine($"BluetoothStream::VerifiedWriteAysnc Enter size {size}");
+            // The events are reset before the bytes are queued, so a completion that arrives
+            // during the send is not lost, even when a background send takes these bytes first.
+            _disconnectedEvent.Reset();
+            _writeFinishedEvent.Reset();
+            _writeFailedEvent.Reset();
+
             for (int index = bufferOffset; index < bufferOffset + size; index++)
             {
                 _writeQueue.Enqueue(buffer[index]);
             }
 
-            _disconnectedEvent.Reset();
-            _writeFinishedEvent.Reset();
-            _writeFailedEvent.Reset();
-
-            // The events are reset before sending so a completion that arrives during the send is
-            // not lost.
             await SendQueueToDevice();
 
             Trace.WriteLine("BluetoothStream::VerifiedWriteAysnc Post sent");
@@ -299,7 +305,7 @@ namespace LibBlueJay.API
         {
             // An empty buffer is rejected the same way as null. Example: with a length of 10,
             // offset 4 and size 6 pass, but offset 4 and size 7 throws. The -1 default means the
-            // full length, even when the offset is non-zero.
+            // rest of the buffer from the offset, which must not be empty.
             if (buffer == null || buffer.Length == 0)
             {
                 throw new ArgumentNullException("buffer");
@@ -314,7 +320,7 @@ namespace LibBlueJay.API
             {
                 if (size == -1)
                 {
-                    size = buffer.Length;
+                    size = buffer.Length - bufferOffset;
                 }
                 else
                 {
@@ -322,7 +328,7 @@ namespace LibBlueJay.API
                 }
             }
 
-            if (bufferOffset + size > buffer.Length)
+            if (size <= 0 || bufferOffset + size > buffer.Length)
             {
                 throw new ArgumentOutOfRangeException("bufferOffset + size is greater than the length of the buffer");
             }
@@ -336,30 +342,38 @@ namespace LibBlueJay.API
         private async Task SendQueueToDevice()
         {
             // Takes a snapshot of the count so bytes queued concurrently wait for the next send.
-            // A concurrent send may dequeue some of them first, so only the bytes dequeued here
-            // are sent. Exceptions are logged and rethrown.
-            int queueCount = _writeQueue.Count;
-            byte[] bytes = new byte[queueCount];
-            int dequeued = 0;
-            byte val;
-            while (dequeued < queueCount && _writeQueue.TryDequeue(out val))
+            // Sends wait for each other, so a send that finds the queue already emptied sends
+            // nothing. Exceptions are logged and rethrown.
+            await _sendLock.WaitAsync();
+            try
             {
-                bytes[dequeued++] = val;
-            }
+                int queueCount = _writeQueue.Count;
+                byte[] bytes = new byte[queueCount];
+                int dequeued = 0;
+                byte val;
+                while (dequeued < queueCount && _writeQueue.TryDequeue(out val))
+                {
+                    bytes[dequeued++] = val;
+                }
 
-            if (dequeued > 0)
+                if (dequeued > 0)
+                {
+                    Array.Resize(ref bytes, dequeued);
+                    try
+                    {
+                        Trace.WriteLine($"BluetoothStream::SendQueueToDevice icount {dequeued}");
+                        await _internalEndpoint.WriteToStreamAsync(bytes, QualityType);
+                    }
+                    catch (Exception ex)
+                    {
+                        Trace.WriteLine("BluetoothStream::SendQueueToDevice ex " + ex.Message);
+                        throw;
+                    }
+                }
+            }
+            finally
             {
-                Array.Resize(ref bytes, dequeued);
-                try
-                {
-                    Trace.WriteLine($"BluetoothStream::SendQueueToDevice icount {dequeued}");
-                    await _internalEndpoint.WriteToStreamAsync(bytes, QualityType);
-                }
-                catch (Exception ex)
-                {
-                    Trace.WriteLine("BluetoothStream::SendQueueToDevice ex " + ex.Message);
-                    throw;
-                }
+                _sendLock.Release();
             }
         }
 

@@ -299,7 +299,9 @@ namespace LibBlueJay.BLE
       }
 
       // If we just switched to one of the states we care about, hook up an event to catch 'DeviceDiscovered'.
-      if (currentState == BLEStates.Scanning || currentState == BLEStates.ConnectedScanning)
+      // Coming from one of them, it is attached already.
+      if ((currentState == BLEStates.Scanning || currentState == BLEStates.ConnectedScanning)
+        && !(_previousState == BLEStates.Scanning || _previousState == BLEStates.ConnectedScanning))
         BLEDevice.EquipmentDiscovered += BLEDevice_EquipmentDiscovered;
 
       // Remembered so the next change can tell whether a scan just ended.

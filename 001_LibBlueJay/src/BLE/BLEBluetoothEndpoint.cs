@@ -165,7 +165,8 @@ namespace LibBlueJay.BLE
 
     /// <summary>
     /// Completes true on CharacteristicsDiscovered and false when the device reports an error,
-    /// such as a service it does not offer; whichever comes first unhooks both handlers.
+    /// such as a service it does not offer, or disconnects; whichever comes first unhooks all
+    /// three handlers.
     /// </summary>
     private Task<bool> LoadDeviceInfoEndpoint(string serviceGuid)
     {
@@ -173,6 +174,7 @@ namespace LibBlueJay.BLE
 
       BLEDevice.CharacteristicsDiscovered += onCharacteristicsDiscovered;
       BLEDevice.ErrorOccurred += onError;
+      BLEDevice.Disconnected += onDisconnected;
 
       BLEDevice.LoadEndpoint(serviceGuid);
       return tcs.Task;
@@ -187,10 +189,16 @@ namespace LibBlueJay.BLE
         tearDown(false);
       }
 
+      void onDisconnected(object sender, EventArgs e)
+      {
+        tearDown(false);
+      }
+
       void tearDown(bool isSuccess)
       {
         BLEDevice.CharacteristicsDiscovered -= onCharacteristicsDiscovered;
         BLEDevice.ErrorOccurred -= onError;
+        BLEDevice.Disconnected -= onDisconnected;
         tcs.TrySetResult(isSuccess);
       }
     }

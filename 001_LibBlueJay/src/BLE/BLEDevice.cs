@@ -367,10 +367,14 @@ namespace LibBlueJay.BLE
 
         /// <summary>
         /// ConnectionClosed is subscribed again here because OnExitConnecting removed it. It stays
-        /// subscribed for the whole connected session.
+        /// subscribed for the whole connected session. A session that ended in Error left these
+        /// handlers attached, so each is removed before it is added again.
         /// </summary>
         private void OnEntryConnected()
         {
+            _bleClient.ConnectionClosed -= _bleClient_ConnectionClosed;
+            _bleClient.CharacteristicsUpdated -= _bleClient_CharacteristicsUpdated;
+            _bleClient.CharacteristicsWritten -= _bleClient_CharacteristicsWritten;
 
             _bleClient.ConnectionClosed += _bleClient_ConnectionClosed;
             _bleClient.CharacteristicsUpdated += _bleClient_CharacteristicsUpdated;
@@ -437,13 +441,14 @@ namespace LibBlueJay.BLE
 
         private void OnEntryDisconnected(Stateless.StateMachine<BLEStates, BLETriggers>.Transition transition)
         {
-            // When coming from Error, the app has already been notified through ErrorOccurred, so
+            // The connected session's handlers are removed from every source, Error too. When
+            // coming from Error, the app has already been notified through ErrorOccurred, so
             // Disconnected is not raised again.
+            _bleClient.ConnectionClosed -= _bleClient_ConnectionClosed;
+            _bleClient.CharacteristicsUpdated -= _bleClient_CharacteristicsUpdated;
+            _bleClient.CharacteristicsWritten -= _bleClient_CharacteristicsWritten;
             if(transition.Source != BLEStates.Error) //error is sent over error notification.
             {
-                _bleClient.ConnectionClosed -= _bleClient_ConnectionClosed;
-                _bleClient.CharacteristicsUpdated -= _bleClient_CharacteristicsUpdated;
-                _bleClient.CharacteristicsWritten -= _bleClient_CharacteristicsWritten;
                 Disconnected?.Invoke(this, new EventArgs());
             }
         }
@@ -662,8 +667,8 @@ namespace LibBlueJay.BLE
                 .OnExit( () => OnExitDisconnecting())
                 .Permit(BLETriggers.DisconnectCompleted, BLEStates.Disconnected);
 
-            // A second error while in Error moves to Disconnected. OnEntryDisconnected then skips
-            // unsubscribing and skips the event, because the source is Error.
+            // A second error while in Error moves to Disconnected. OnEntryDisconnected then removes
+            // the handlers but skips the event, because the source is Error.
             _stateMachine.Configure(BLEStates.Error)
                 .OnEntry(() => OnEntryError())
                 .Permit(BLETriggers.Connect, BLEStates.Connecting)

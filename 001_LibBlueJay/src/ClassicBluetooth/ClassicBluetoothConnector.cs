@@ -20,7 +20,10 @@ namespace LibBlueJay.ClassicBluetooth
     public override void StartScanning(DeviceTypes deviceType, Guid? serviceGuid = null)
     {
       // Handlers are attached per scan and removed when the scan completes or is stopped, so a
-      // repeated scan does not raise DeviceFound twice.
+      // repeated scan does not raise DeviceFound twice. A scan started while one still runs
+      // removes them first.
+      ClassicBluetooth.EquipmentDiscovered -= ClassicBluetooth_EquipmentDiscovered;
+      ClassicBluetooth.ScanningCompleted -= ClassicBluetooth_ScanningCompleted;
       ClassicBluetooth.EquipmentDiscovered += ClassicBluetooth_EquipmentDiscovered;
       ClassicBluetooth.ScanningCompleted += ClassicBluetooth_ScanningCompleted;
       ClassicBluetooth.StartScan();
