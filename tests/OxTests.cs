@@ -16,7 +16,17 @@ namespace Tests
             [OxSerializable] public byte Y;
             [OxSerializable(Index = 1)] public short B { get; set; }
             [OxSerializable(Index = 0)] public byte A;
+            [OxSerializable(Index = 2)] public byte Sum => (byte)(A + Z);
+            [OxSerializable(Index = 3)] public const byte Marker = 0x7E;
             public byte NotSerialized;
+        }
+
+        private class ListPacket : Packet
+        {
+            public void SetList(int index, List<byte> list)
+            {
+                SetAt(index, list);
+            }
         }
 
         private static byte[] Frame(byte version, ushort id, params byte[] data)
@@ -41,13 +51,13 @@ namespace Tests
             packet.Add(new ushort[] { 3, 4 });
             packet.Add(new List<byte> { 7 });
 
-            byte[] expected = Frame(2, 0x1234, 0xAB, 0x02, 0x01, 5, 0x06, 0x07, 8, 9, 2, 0, 3, 0, 4, 0, 1, 0, 7);
+            byte[] expected = Frame(2, 0x1234, 0xAB, 0x02, 0x01, 5, 0x06, 0x07, 14, 0x7E, 8, 9, 2, 0, 3, 0, 4, 0, 1, 0, 7);
             Assert.Equal(expected, packet.Serialize());
             packet.Serialize(out ReadOnlyCollection<byte> readOnly);
             packet.Serialize(out List<byte> list);
             Assert.Equal(expected, readOnly);
             Assert.Equal(expected, list);
-            Assert.Equal(17, packet.DataLength);
+            Assert.Equal(19, packet.DataLength);
 
             Assert.Equal((byte)Definitions.Version.Minor, new Packet().Version);
             Assert.Equal(5, new ApplicationPacket(5).Version);
@@ -78,6 +88,14 @@ namespace Tests
             packet.Add(new byte[] { 3 });
 
             Assert.Equal(Frame(packet.Version, 0, 1, 2, 1, 0, 3), packet.Serialize());
+
+            // A collection written inside a serialized packet keeps the length.
+            var listPacket = new ListPacket();
+            listPacket.Add(new List<byte> { 1, 2 });
+            listPacket.Add((byte)9);
+            listPacket.Serialize();
+            listPacket.SetList(0, new List<byte> { 3, 4 });
+            Assert.Equal(Frame(listPacket.Version, 0, 2, 0, 3, 4, 9), listPacket.Serialize());
         }
 
         [Fact]

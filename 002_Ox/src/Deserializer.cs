@@ -157,15 +157,20 @@ namespace Ox
         public void ProcessCallback<T>() where T : Packet, new()
         {
             T packet;
-            // Stops at the first call that gives no packet, so unparsed bytes stay queued for
-            // later.
-            while (null != (packet = Process<T>()))
+            int queued;
+            // Goes on past a packet that fails its CRC, and stops once a call gives no packet and
+            // uses no byte, so unparsed bytes stay queued for later.
+            do
             {
-                // Copying to a local keeps the null check and the call on the same delegate if a
-                // handler unsubscribes in between.
-                var callback = OnPacketReceived;
-                if (null != callback) callback(packet);
-            }
+                queued = NumBytesQueued;
+                while (null != (packet = Process<T>()))
+                {
+                    // Copying to a local keeps the null check and the call on the same delegate if
+                    // a handler unsubscribes in between.
+                    var callback = OnPacketReceived;
+                    if (null != callback) callback(packet);
+                }
+            } while (NumBytesQueued < queued);
         }
 
         /// <value>The maximum number of bytes the internal byte queue can hold.</value>

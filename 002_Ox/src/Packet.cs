@@ -411,7 +411,7 @@ namespace Ox
             foreach ( FieldInfo fi in fields )
             {
                 OxSerializableAttribute attrib
-                    = fi.GetCustomAttribute<OxSerializableAttribute>(true);
+                    = fi.GetCustomAttribute<OxSerializableAttribute>(inherit);
 
                 if (attrib != null)
                 {
@@ -433,7 +433,7 @@ namespace Ox
                     continue;
 
                 OxSerializableAttribute attrib
-                    = pi.GetCustomAttribute<OxSerializableAttribute>(true);
+                    = pi.GetCustomAttribute<OxSerializableAttribute>(inherit);
 
                 if (attrib != null)
                 {
@@ -500,8 +500,11 @@ namespace Ox
                 m_buffer[offsetIndex] = 0;
                 m_buffer[offsetIndex + 1] = 0;
 
-                // The CRC is left in the buffer but is marked as invalid. Element writes after
-                // this will treat it as data.
+                // The CRC is dropped so that it is not kept as data; where the count slot lay over
+                // it, at the end of the data, the slot is put back as zeroes.
+                m_buffer.RemoveRange(m_buffer.Count - 2, 2);
+                while (m_buffer.Count < offsetIndex + 2)
+                    m_buffer.Add(0);
                 m_isSerialized = false;
             }
             else
@@ -869,12 +872,8 @@ namespace Ox
             // Add fields
             foreach (FieldInfo fi in fields)
             {
-                // Constants cannot be assigned, so they are skipped.
-                if (fi.IsLiteral)
-                    continue;
-
                 OxSerializableAttribute attrib
-                    = fi.GetCustomAttribute<OxSerializableAttribute>(true);
+                    = fi.GetCustomAttribute<OxSerializableAttribute>(inherit);
 
                 if (attrib != null)
                 {
@@ -889,13 +888,13 @@ namespace Ox
             // Add properties
             foreach (PropertyInfo pi in properties)
             {
-                // A property with no setter cannot be filled, so it is skipped. This member set
-                // can differ from the one SetAt builds from readable properties.
-                if (!pi.CanWrite)
+                // The same members as SetAt writes: a property with no getter is skipped. One
+                // with no setter is still read, so that its bytes are stepped over.
+                if (!pi.CanRead)
                     continue;
 
                 OxSerializableAttribute attrib
-                    = pi.GetCustomAttribute<OxSerializableAttribute>(true);
+                    = pi.GetCustomAttribute<OxSerializableAttribute>(inherit);
 
                 if (attrib != null)
                 {
@@ -917,19 +916,24 @@ namespace Ox
                     Type fieldType = fi.FieldType;
 
                     // A member type needs a parameterless constructor, since each value is made as
-                    // a fresh instance and then filled.
-                    fi.SetValue(data, GetAtDispatcher(ref index,
+                    // a fresh instance and then filled. Constants cannot be assigned, so their
+                    // bytes are only stepped over.
+                    Object fieldValue = GetAtDispatcher(ref index,
                         Activator.CreateInstance(fieldType),
-                        inherit));
+                        inherit);
+                    if (!fi.IsLiteral)
+                        fi.SetValue(data, fieldValue);
                 }
                 else
                 {
                     PropertyInfo pi = smi.MemberInfo as PropertyInfo;
                     Type propType = pi.PropertyType;
 
-                    pi.SetValue(data, GetAtDispatcher(ref index,
+                    Object propValue = GetAtDispatcher(ref index,
                         Activator.CreateInstance(propType),
-                        inherit), null);
+                        inherit);
+                    if (pi.CanWrite)
+                        pi.SetValue(data, propValue, null);
                 }
             }
 
