@@ -44,7 +44,7 @@ namespace Ox
         public Packet(byte ver)
         {
             m_buffer = new List<byte>();
-            m_buffer.Add(0xFE);
+            m_buffer.Add(Definitions.PacketStartByte);
             m_buffer.Add(ver);
             m_buffer.Add(0);
             m_buffer.Add(0);
@@ -53,7 +53,7 @@ namespace Ox
             m_buffer.Add(0);
 
             // The read cursor starts at the first data byte, just past the 7 header bytes.
-            m_getIndex = 7;
+            m_getIndex = Definitions.HeaderSize;
             m_isSerialized = false;
         }
 
@@ -99,7 +99,7 @@ namespace Ox
                 // it as data.
                 if (m_isSerialized)
                 {
-                    m_buffer.RemoveRange(m_buffer.Count - 2, 2);
+                    m_buffer.RemoveRange(m_buffer.Count - Definitions.PacketFooterSize, Definitions.PacketFooterSize);
                     m_isSerialized = false;
                 }
             }
@@ -112,9 +112,9 @@ namespace Ox
                 // Leaves out the 2 CRC bytes. For example, a serialized buffer of 13 bytes holds
                 // 13 - 7 - 2 = 4 data bytes.
                 if (m_isSerialized)
-                    return (UInt16)(m_buffer.Count - 7 - 2);
+                    return (UInt16)(m_buffer.Count - Definitions.HeaderSize - Definitions.PacketFooterSize);
                 else
-                    return (UInt16)(m_buffer.Count - 7);
+                    return (UInt16)(m_buffer.Count - Definitions.HeaderSize);
             }
         }
 
@@ -125,10 +125,10 @@ namespace Ox
         public void Clear()
         {
             // Clear buffer
-            m_buffer.RemoveRange(7, m_buffer.Count - 7);
+            m_buffer.RemoveRange(Definitions.HeaderSize, m_buffer.Count - Definitions.HeaderSize);
 
             // Reset get pointer
-            m_getIndex = 7;
+            m_getIndex = Definitions.HeaderSize;
 
             // Invalidate serialization
             m_isSerialized = false;
@@ -199,7 +199,7 @@ namespace Ox
         {
             // Add to end of buffer minus checksum
             this.SetAtWorker(
-                ((m_isSerialized) ? (m_buffer.Count - 2) : (m_buffer.Count)) - Definitions.HeaderSize,
+                ((m_isSerialized) ? (m_buffer.Count - Definitions.PacketFooterSize) : (m_buffer.Count)) - Definitions.HeaderSize,
                 bytes);
         }
 
@@ -219,7 +219,7 @@ namespace Ox
         {
             // Add to end of buffer minus checksum
             this.SetAt(
-                ((m_isSerialized) ? (m_buffer.Count - 2) : (m_buffer.Count)) - Definitions.HeaderSize,
+                ((m_isSerialized) ? (m_buffer.Count - Definitions.PacketFooterSize) : (m_buffer.Count)) - Definitions.HeaderSize,
                 data,
                 inherit);
         }
@@ -236,7 +236,7 @@ namespace Ox
             if (m_isSerialized)
             {
                 // The CRC bytes must go before appending, or the new data would land after them.
-                m_buffer.RemoveRange(m_buffer.Count - 2, 2);
+                m_buffer.RemoveRange(m_buffer.Count - Definitions.PacketFooterSize, Definitions.PacketFooterSize);
                 m_isSerialized = false;
             }
 
@@ -333,7 +333,7 @@ namespace Ox
             {
                 // Dropping the CRC first makes m_buffer.Count equal the data end, which the
                 // overwrite and append checks below depend on.
-                m_buffer.RemoveRange(m_buffer.Count - 2, 2);
+                m_buffer.RemoveRange(m_buffer.Count - Definitions.PacketFooterSize, Definitions.PacketFooterSize);
                 m_isSerialized = false;
             }
 
@@ -502,8 +502,8 @@ namespace Ox
 
                 // The CRC is dropped so that it is not kept as data; where the count slot lay over
                 // it, at the end of the data, the slot is put back as zeroes.
-                m_buffer.RemoveRange(m_buffer.Count - 2, 2);
-                while (m_buffer.Count < offsetIndex + 2)
+                m_buffer.RemoveRange(m_buffer.Count - Definitions.PacketFooterSize, Definitions.PacketFooterSize);
+                while (m_buffer.Count < offsetIndex + Definitions.ShortTypeSize)
                     m_buffer.Add(0);
                 m_isSerialized = false;
             }
@@ -514,7 +514,7 @@ namespace Ox
                     throw new PacketOutOfRangeException();
 
                 // Make sure we can always "overwrite" this data
-                while (m_buffer.Count < offsetIndex + 2)
+                while (m_buffer.Count < offsetIndex + Definitions.ShortTypeSize)
                     m_buffer.Add(0);
             }
 
@@ -633,7 +633,7 @@ namespace Ox
 
         public void Get(ref Byte data)
         {
-            Byte[] bin = GetWorker(1);
+            Byte[] bin = GetWorker(Definitions.ByteTypeSize);
             data = bin[0];
         }
 
@@ -654,7 +654,7 @@ namespace Ox
 
         public void Get(ref SByte data)
         {
-            Byte[] bin = GetWorker(1);
+            Byte[] bin = GetWorker(Definitions.ByteTypeSize);
             data = (SByte)bin[0];
         }
 
@@ -757,7 +757,7 @@ namespace Ox
 
         protected void GetAt(int index, ref Byte data)
         {
-            Byte[] bin = GetAtWorker(index, 1);
+            Byte[] bin = GetAtWorker(index, Definitions.ByteTypeSize);
             data = bin[0];
         }
 
@@ -778,7 +778,7 @@ namespace Ox
 
         protected void GetAt(int index, ref SByte data)
         {
-            Byte[] bin = GetAtWorker(index, 1);
+            Byte[] bin = GetAtWorker(index, Definitions.ByteTypeSize);
             data = (SByte)bin[0];
         }
 
@@ -815,7 +815,7 @@ namespace Ox
             if (m_isSerialized)
             {
                 // The CRC bytes can never be read as data.
-                if (index + size > m_buffer.Count - 2)
+                if (index + size > m_buffer.Count - Definitions.PacketFooterSize)
                     throw new PacketOutOfRangeException();
             }
             else
@@ -1110,7 +1110,7 @@ namespace Ox
             // Checks the range only. Unlike Get, it does not reverse bytes or return anything.
             if (m_isSerialized)
             {
-                if (m_getIndex + size > m_buffer.Count - 2)
+                if (m_getIndex + size > m_buffer.Count - Definitions.PacketFooterSize)
                     throw new PacketOutOfRangeException();
             }
             else
@@ -1184,7 +1184,7 @@ namespace Ox
                 m_buffer[6] = Checksum.Calculate(m_buffer, 6);
 
                 // Compute CRC
-                UInt16 crc = CRC.Calculate(m_buffer, 7, m_buffer.Count - 7);
+                UInt16 crc = CRC.Calculate(m_buffer, Definitions.HeaderSize, m_buffer.Count - Definitions.HeaderSize);
                 m_buffer.Add(GetLSB(crc));
                 m_buffer.Add(GetMSB(crc));
 
