@@ -257,9 +257,9 @@ namespace LibBlueJay.BLE
                 throw new InvalidOperationException();
             }
 
-            // Fast and Reliable use separate notify characteristics. The Fast one must match the
-            // id checked in _bleClient_CharacteristicsUpdated.
-            string charGuid = qualityType == ReadWriteQualityTypes.Fast ? "7e843037-9acc-4619-a57e-6fcc496c8ac7" : "61828a91-f278-49ab-b1a8-47faca7991f5";
+            // Fast and Reliable use separate notify characteristics, which
+            // _bleClient_CharacteristicsUpdated tells apart by the Fast id.
+            string charGuid = qualityType == ReadWriteQualityTypes.Fast ? BLEConstants.FastReadChar : BLEConstants.ReliableReadChar;
 
             _bleClient.EnableNotification(charGuid);
         }
@@ -271,7 +271,7 @@ namespace LibBlueJay.BLE
                 throw new InvalidOperationException();
             }
 
-            string charGuid = qualityType == ReadWriteQualityTypes.Fast ? "7e843037-9acc-4619-a57e-6fcc496c8ac7" : "61828a91-f278-49ab-b1a8-47faca7991f5";
+            string charGuid = qualityType == ReadWriteQualityTypes.Fast ? BLEConstants.FastReadChar : BLEConstants.ReliableReadChar;
 
             _bleClient.DisableNotification(charGuid);
         }
@@ -285,7 +285,7 @@ namespace LibBlueJay.BLE
 
             // Writes go to different characteristics than reads. The last argument is true only
             // for Reliable writes.
-            string charGuid = qualityType == ReadWriteQualityTypes.Fast ? "f250e05b-e930-47c4-a128-9afa6ab8cecc" : "8965980b-09b7-494d-859c-772ba9f1feba";
+            string charGuid = qualityType == ReadWriteQualityTypes.Fast ? BLEConstants.FastWriteChar : BLEConstants.ReliableWriteChar;
             Trace.WriteLine($"BLEDevice::StartWritingCharacteristicsAsync calling BLEClient");
             await _bleClient.StartWritingCharacteristics(charGuid, data, qualityType == ReadWriteQualityTypes.Reliable);
         }
@@ -496,7 +496,7 @@ namespace LibBlueJay.BLE
 
             // Compares against Guid.ToString(), which is lowercase and hyphenated. The id must
             // stay in that form. Any other characteristic is reported as Reliable.
-            if ("7e843037-9acc-4619-a57e-6fcc496c8ac7" == arg1.ToString())
+            if (BLEConstants.FastReadChar == arg1.ToString())
             {
                 FastCharateristicsReadCompleted?.Invoke(this, eventArgs);
             }
