@@ -152,12 +152,13 @@ namespace LibBlueJay.API
 
         /// <summary>
         /// Copies up to size bytes that have already arrived and does not wait for more. It returns
-        /// the number copied, which can be 0. A size of -1 means the whole buffer length.
+        /// the number copied, which can be 0. A size of -1 means the rest of the buffer from the
+        /// offset.
         /// </summary>
         public int Read(byte[] buffer, int bufferOffset = 0, int size = -1)
         {
             size = ValidateBufferParameters(buffer, bufferOffset, size);
-            int sendCount = 0;
+            int readCount = 0;
             byte val = 0;
 
             for (int index = bufferOffset; index < bufferOffset + size; index++)
@@ -167,10 +168,10 @@ namespace LibBlueJay.API
                     break;
                 }
                 buffer[index] = val;
-                sendCount++;
+                readCount++;
             }
 
-            return sendCount;
+            return readCount;
         }
 
         /// <summary>

@@ -86,7 +86,7 @@ namespace LibBlueJay.BLE
     public override async Task<string> GetDeviceInfoAsync()
     {
       // Returns an empty string instead of JSON when the service cannot be loaded.
-      if (await LoadDeviceInfoEndpoint(DeviceInfoServiceId))
+      if (await LoadServiceEndpoint(DeviceInfoServiceId))
       {
         var info = BLEDevice.GetCharacteristicsNameValue(DeviceInfoServiceId);
 
@@ -125,7 +125,7 @@ namespace LibBlueJay.BLE
     public override async Task<IBluetoothEndpoint<BluetoothTypes>> GetEndpointAsync(string serviceid)
     {
       // Returns null when the service fails to load, so callers must check the result.
-      if (await LoadDeviceInfoEndpoint(serviceid))
+      if (await LoadServiceEndpoint(serviceid))
         return new BLEBluetoothEndpoint(Implementation);
 
       return null;
@@ -168,7 +168,7 @@ namespace LibBlueJay.BLE
     /// such as a service it does not offer, or disconnects; whichever comes first unhooks all
     /// three handlers.
     /// </summary>
-    private Task<bool> LoadDeviceInfoEndpoint(string serviceGuid)
+    private Task<bool> LoadServiceEndpoint(string serviceGuid)
     {
       TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>();
 

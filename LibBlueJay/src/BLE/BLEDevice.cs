@@ -319,13 +319,13 @@ namespace LibBlueJay.BLE
         {
         }
 
-        private void OnEntryScanning(string addr)
+        private void OnEntryScanning(string serviceId)
         {
             _bleClient.DeviceType = _deviceType;
 
             _bleClient.EquipmentDiscovered += _bleClient_EquipmentDiscovered;
             
-            _bleClient.StartScanning(addr);
+            _bleClient.StartScanning(serviceId);
         }
         
         private void OnExitScanning()
@@ -486,17 +486,17 @@ namespace LibBlueJay.BLE
                     _stateMachine.Fire(BLETriggers.CharacteristicsDiscovered);
             }
         }
-        private void _bleClient_CharacteristicsUpdated(Guid arg1, byte[] arg2)
+        private void _bleClient_CharacteristicsUpdated(Guid characteristic, byte[] value)
         {
             var eventArgs = new BLECharateristicsReadEventArgs()
             {
-                Name = arg1,
-                Value = arg2
+                Name = characteristic,
+                Value = value
             };
 
             // Compares against Guid.ToString(), which is lowercase and hyphenated. The id must
             // stay in that form. Any other characteristic is reported as Reliable.
-            if (BLEConstants.FastReadChar == arg1.ToString())
+            if (BLEConstants.FastReadChar == characteristic.ToString())
             {
                 FastCharateristicsReadCompleted?.Invoke(this, eventArgs);
             }
