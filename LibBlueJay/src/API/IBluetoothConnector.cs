@@ -7,12 +7,12 @@ namespace LibBlueJay.API
     /// <summary>
     /// abstraction of a bluetooth connector/client
     /// </summary>
-    public interface IBluetoothConnector<BluetoothTypes>
+    public interface IBluetoothConnector<TBluetoothType>
     {
         /// <summary>
         /// indicates the type of bluetooth provided by this implementation
         /// </summary>
-        BluetoothTypes BluetoothType { get; }
+        TBluetoothType BluetoothType { get; }
         IBluetoothImplementation Implementation { get; }
         bool IsBluetoothEnabled { get; }
 

@@ -6,13 +6,13 @@ namespace LibBlueJay.API
     /// <summary>
     /// BluetoothEndpoint should be returned after establishing a successfull connection
     /// </summary>
-    public interface IBluetoothEndpoint<BluetoothTypes> : IDisposable
+    public interface IBluetoothEndpoint<TBluetoothType> : IDisposable
     {
         /// <summary>
         /// Classic endpoints serve both streams directly. LE endpoints use GetEndpointAsync to
         /// select a service.
         /// </summary>
-        BluetoothTypes BluetoothType { get; }
+        TBluetoothType BluetoothType { get; }
         IBluetoothImplementation Implementation { get; }
         BluetoothStream FastStream { get; }
         BluetoothStream ReliableStream { get; }
@@ -24,7 +24,7 @@ namespace LibBlueJay.API
         /// <summary>
         /// Used for BLE protocol only where an endpoint of a service must be selected for read/write.
         /// </summary>
-        Task<IBluetoothEndpoint<BluetoothTypes>> GetEndpointAsync(string serviceid);
+        Task<IBluetoothEndpoint<TBluetoothType>> GetEndpointAsync(string serviceid);
 
         event ErrorOccurredHandler ErrorOccured;
         /// <summary>
