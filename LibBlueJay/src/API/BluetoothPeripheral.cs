@@ -97,8 +97,7 @@ namespace LibBlueJay.API
         /// </summary>
         public async Task<IBluetoothEndpoint<BluetoothTypes>> AddExtendedEndpointAsync(Guid serviceId)
         {
-            Guid emptyGuid = Guid.Empty;
-            if (emptyGuid.Equals(serviceId))
+            if (Guid.Empty.Equals(serviceId))
             {
                 throw new ArgumentException("serviceId" );
             }

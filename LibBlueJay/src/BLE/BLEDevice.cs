@@ -192,7 +192,7 @@ namespace LibBlueJay.BLE
                 }
             }
 
-            return Task.FromResult<bool>(true);
+            return Task.FromResult(true);
         }
 
         /// <summary>
