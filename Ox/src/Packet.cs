@@ -97,11 +97,7 @@ namespace Ox
 
                 // Invalidate serialization, dropping the CRC so the next Serialize does not count
                 // it as data.
-                if (m_isSerialized)
-                {
-                    m_buffer.RemoveRange(m_buffer.Count - Definitions.PacketFooterSize, Definitions.PacketFooterSize);
-                    m_isSerialized = false;
-                }
+                DropCrc();
             }
         }
 
@@ -133,6 +129,19 @@ namespace Ox
             // Invalidate serialization
             m_isSerialized = false;
     }
+
+        /// <summary>
+        /// Invalidates serialization: drops the trailing CRC, if there is one, so that m_buffer
+        /// ends with the data again.
+        /// </summary>
+        private void DropCrc()
+        {
+            if (m_isSerialized)
+            {
+                m_buffer.RemoveRange(m_buffer.Count - Definitions.PacketFooterSize, Definitions.PacketFooterSize);
+                m_isSerialized = false;
+            }
+        }
 
         #region Add functions
 
@@ -233,12 +242,8 @@ namespace Ox
         internal void AddData(ICollection<byte> bytes)
         {
             // Handle end of buffer specially
-            if (m_isSerialized)
-            {
-                // The CRC bytes must go before appending, or the new data would land after them.
-                m_buffer.RemoveRange(m_buffer.Count - Definitions.PacketFooterSize, Definitions.PacketFooterSize);
-                m_isSerialized = false;
-            }
+            // The CRC bytes must go before appending, or the new data would land after them.
+            DropCrc();
 
             // 65533 is the byte cap that every writer in this class checks against.
             if ((m_buffer.Count + bytes.Count) > 65533)
@@ -329,13 +334,9 @@ namespace Ox
         private void SetAtWorker(int index, Byte[] bytes)
         {
             // Handle end of buffer specially
-            if (m_isSerialized)
-            {
-                // Dropping the CRC first makes m_buffer.Count equal the data end, which the
-                // overwrite and append checks below depend on.
-                m_buffer.RemoveRange(m_buffer.Count - Definitions.PacketFooterSize, Definitions.PacketFooterSize);
-                m_isSerialized = false;
-            }
+            // Dropping the CRC first makes m_buffer.Count equal the data end, which the
+            // overwrite and append checks below depend on.
+            DropCrc();
 
             // Move index past header
             index += Definitions.HeaderSize;
@@ -501,22 +502,19 @@ namespace Ox
                 m_buffer[offsetIndex + 1] = 0;
 
                 // The CRC is dropped so that it is not kept as data; where the count slot lay over
-                // it, at the end of the data, the slot is put back as zeroes.
-                m_buffer.RemoveRange(m_buffer.Count - Definitions.PacketFooterSize, Definitions.PacketFooterSize);
-                while (m_buffer.Count < offsetIndex + Definitions.ShortTypeSize)
-                    m_buffer.Add(0);
-                m_isSerialized = false;
+                // it, at the end of the data, the padding below puts the slot back as zeroes.
+                DropCrc();
             }
             else
             {
                 // Handle setting array beyond buffer
                 if (offsetIndex > m_buffer.Count)
                     throw new PacketOutOfRangeException();
-
-                // Make sure we can always "overwrite" this data
-                while (m_buffer.Count < offsetIndex + Definitions.ShortTypeSize)
-                    m_buffer.Add(0);
             }
+
+            // Make sure we can always "overwrite" this data
+            while (m_buffer.Count < offsetIndex + Definitions.ShortTypeSize)
+                m_buffer.Add(0);
 
             // Move forward
             index += Definitions.ShortTypeSize;
