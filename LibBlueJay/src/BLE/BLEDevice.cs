@@ -372,9 +372,7 @@ namespace LibBlueJay.BLE
         /// </summary>
         private void OnEntryConnected()
         {
-            _bleClient.ConnectionClosed -= _bleClient_ConnectionClosed;
-            _bleClient.CharacteristicsUpdated -= _bleClient_CharacteristicsUpdated;
-            _bleClient.CharacteristicsWritten -= _bleClient_CharacteristicsWritten;
+            RemoveSessionHandlers();
 
             _bleClient.ConnectionClosed += _bleClient_ConnectionClosed;
             _bleClient.CharacteristicsUpdated += _bleClient_CharacteristicsUpdated;
@@ -389,6 +387,17 @@ namespace LibBlueJay.BLE
                     _stateMachine.Fire(BLETriggers.ToIdle);
             }
         }
+
+        /// <summary>
+        /// Removes the client handlers that OnEntryConnected attaches for a connected session.
+        /// </summary>
+        private void RemoveSessionHandlers()
+        {
+            _bleClient.ConnectionClosed -= _bleClient_ConnectionClosed;
+            _bleClient.CharacteristicsUpdated -= _bleClient_CharacteristicsUpdated;
+            _bleClient.CharacteristicsWritten -= _bleClient_CharacteristicsWritten;
+        }
+
         private void OnEntryIdle()
         {
             // Connected is raised on the thread pool so that app handlers do not run inside the
@@ -444,9 +453,7 @@ namespace LibBlueJay.BLE
             // The connected session's handlers are removed from every source, Error too. When
             // coming from Error, the app has already been notified through ErrorOccurred, so
             // Disconnected is not raised again.
-            _bleClient.ConnectionClosed -= _bleClient_ConnectionClosed;
-            _bleClient.CharacteristicsUpdated -= _bleClient_CharacteristicsUpdated;
-            _bleClient.CharacteristicsWritten -= _bleClient_CharacteristicsWritten;
+            RemoveSessionHandlers();
             if(transition.Source != BLEStates.Error) //error is sent over error notification.
             {
                 Disconnected?.Invoke(this, new EventArgs());
